@@ -38,7 +38,7 @@ namespace Module {
 		public static void Load(byte[] list, Loader loader) {
 			var path = Path.GetHashPath(list);
 			var persistent = Persistent + path;
-			var bundle = File.Exists(persistent)
+			var bundle = System.IO.File.Exists(persistent)
 				? AssetBundle.LoadFromFile(persistent)
 				: AssetBundle.LoadFromFile(Streaming + path);
 			var bytes = bundle.LoadAsset<TextAsset>("Assets/list.bytes").bytes;
@@ -67,7 +67,7 @@ namespace Module {
 		private static UnityEngine.AssetBundle LoadAssetBundle(byte[] bytes) {
 			var path = Path.GetHashPath(bytes);
 			var persistent = Persistent + path;
-			return File.Exists(persistent)
+			return System.IO.File.Exists(persistent)
 				? AssetBundle.LoadFromFile(persistent)
 				: AssetBundle.LoadFromFile(Streaming + path);
 		}
