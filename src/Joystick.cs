@@ -8,18 +8,13 @@ namespace Module
         public static event Direction OnMove;
         public static event Work OnMoveEnd;
 
-        private bool moving;
-
         public void Move(float x, float y)
         {
-            moving = true;
             if (OnMove != null) OnMove(x, y);
         }
 
         public void MoveEnd()
         {
-            if (!moving) return;
-            moving = false;
             if (OnMoveEnd != null) OnMoveEnd();
         }
 

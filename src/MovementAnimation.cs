@@ -135,7 +135,7 @@ namespace Module
                         if (priors < temp)
                         {
                             temp = priors;
-                            count = 0;
+                            count = 1;
                         }
                         else if (UnityEngine.Random.Range(0, ++count) != 0)
                             continue;

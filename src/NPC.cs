@@ -52,6 +52,7 @@ namespace Module
         public static NPC Create(int id, int resid)
         {
             var npc = Pool.Acquire<NPC>();
+            npc.transform.parent = Actors;
             // The resid is set before Load so the looked-up definition is in place when OnLoad
             // reads it.
             npc.Define = resid;

@@ -31,6 +31,33 @@ namespace Tests
             Screen.SetResolution(720, 1280, true);
         }
 
+        // Writes this game as the built-in one, with an empty persistent folder, and loads its version.
+        public void Load()
+        {
+            if (Directory.Exists(Module.Path.Persistent)) Directory.Delete(Module.Path.Persistent, true);
+            Directory.CreateDirectory(Module.Path.Persistent);
+            Builtin(Module.Path.Streaming);
+            Module.Path.LoadVersion();
+        }
+
+        public static void Frames()
+        {
+            for (var i = 0; i < 10; ++i) PlayerLoop.Frame();
+        }
+
+        public static List<string> Errors(Action action)
+        {
+            var errors = new List<string>();
+            Application.LogCallback log = delegate (string condition, string stackTrace, LogType type)
+            {
+                if (type == LogType.Error) errors.Add(condition);
+            };
+            Application.logMessageReceived += log;
+            action();
+            Application.logMessageReceived -= log;
+            return errors;
+        }
+
         // Entries as name, content (string or bytes) pairs.
         public static byte[] Zip(params object[] entries)
         {

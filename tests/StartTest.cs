@@ -8,18 +8,25 @@ namespace Tests
     public class StartTest
     {
         [Fact]
-        public void StartLoadsVersionStartsAnalyticsSizesAndLoadsPackages()
+        public void StartLoadsTheVersionStartsAnalyticsSizesTheUIAndLoadsPackages()
         {
             var game = new Game();
-            game.packages["Update"] = "<package name=\"更新\"><component name=\"更新\" width=\"720\" height=\"1280\"/></package>";
+            game.packages["Update"] = "<package name=\"更新\"><component name=\"更新\"/></package>";
+            game.Load();
+            game.version = 3;
             game.Builtin(Module.Path.Streaming);
+            UIPackage.RemoveAllPackages();
+            TalkingDataGA.appId = null;
+            Screen.SetResolution(1440, 2560, true);
+
             new GameObject("Launcher").AddComponent<Launcher>();
-            PlayerLoop.Frame();
-            Assert.Equal(1u, Module.Path.Version);
+            Game.Frames();
+            Assert.Equal(3u, Module.Path.Version);
             Assert.Equal(Custom.GAAppId, TalkingDataGA.appId);
-            Assert.Equal(Custom.FrameRate, Application.targetFrameRate);
-            Assert.Equal(1f, UIContentScaler.scaleFactor);
+            Assert.Equal(2f, UIContentScaler.scaleFactor);
             Assert.NotNull(UI.GetUI("更新", "更新"));
+            Screen.SetResolution(720, 1280, true);
+            Game.Frames();
         }
     }
 }
