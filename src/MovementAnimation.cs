@@ -101,7 +101,10 @@ namespace Module
                 for (int i = 0; i < states.Count; ++i)
                 {
                     if (!movement.AnimMap.TryGetValue(states[i], out items))
+                    {
+                        priorities.Clear();
                         return false;
+                    }
 
                     for (int j = 0; j < items.Length; j++)
                     {
@@ -190,7 +193,10 @@ namespace Module
                 for (int i = 0; i < states.Count; ++i)
                 {
                     if (!movement.AnimMap.TryGetValue(states[i], out items))
+                    {
+                        priorities.Clear();
                         return false;
+                    }
 
                     for (int j = 0; j < items.Length; j++)
                     {

@@ -91,6 +91,7 @@ namespace Module {
 				MinFactor = min;
 				MaxFactor = max;
 			}
+			FactorVer++;
 		}
 
 		public static void SetExtension(string pkg, string res, Bridge.Type type) {
