@@ -23,6 +23,7 @@ namespace Module
             RawPlay(name);
         }
 
+        // Without names of its own there is nothing to play.
         protected virtual void RawPlay(string name)
         {
         }

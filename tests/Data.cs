@@ -29,6 +29,7 @@ namespace Tests
             Application.dataPath = Root + "game";
             Application.persistentDataPath = Root + "persistent";
             Screen.SetResolution(720, 1280, true);
+            AppDomain.CurrentDomain.ProcessExit += delegate { Directory.Delete(Root, true); };
         }
 
         // Writes this game as the built-in one, with an empty persistent folder, and loads its version.

@@ -227,9 +227,11 @@ namespace Tests
             Assert.Equal("logo", texture.nativeTexture.name);
             Assert.Same(texture, other.texture);
             icon.Dispose();
-            Assert.Equal(1, texture.refCount);
-            other.Dispose();
             var last = (GLoader)Panel(UI.CreateComponent("界面", "主")).GetChild("icon");
+            Assert.Same(texture, last.texture);
+            other.Dispose();
+            last.Dispose();
+            last = (GLoader)Panel(UI.CreateComponent("界面", "主")).GetChild("icon");
             Game.Frames();
             Assert.NotSame(texture, last.texture);
 

@@ -11,7 +11,7 @@ namespace FairyGUI
     public delegate void EventCallback1(EventContext context);
     public delegate void PlayCompleteCallback();
 
-    public enum RelationType { Width, Height, Size }
+    public enum RelationType { Size = 14 }
 
     public class EventContext
     {
@@ -130,7 +130,6 @@ namespace FairyGUI
     {
         public string name = string.Empty;
         public bool visible = true;
-        public bool touchable = true;
         public float rotation;
         public int sortingOrder;
         public DisplayObject displayObject;
@@ -423,7 +422,7 @@ namespace FairyGUI
             {
                 var child = sorted[i];
                 var local = child.FromParent(pt);
-                if (!child.visible || !child.touchable || local.x < 0 || local.y < 0 || local.x >= child.width || local.y >= child.height)
+                if (!child.visible || local.x < 0 || local.y < 0 || local.x >= child.width || local.y >= child.height)
                     continue;
                 var component = child as GComponent;
                 var hit = component == null ? child : component.HitTest(local);

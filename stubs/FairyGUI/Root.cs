@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace FairyGUI
 {
-    public enum FitScreen { None, FitSize, FitWidthAndSetMiddle, FitHeightAndSetCenter }
+    public enum FitScreen { None }
 
     public static class StageCamera
     {
