@@ -164,9 +164,9 @@ namespace FairyGUI
         {
             if (designWidth > 0 && designHeight > 0 && Screen.width > 0 && Screen.height > 0)
             {
-                var landscape = Screen.width > Screen.height;
-                var dx = landscape == designWidth > designHeight ? designWidth : designHeight;
-                var dy = landscape == designWidth > designHeight ? designHeight : designWidth;
+                var turned = Screen.width > Screen.height != designWidth > designHeight;
+                var dx = turned ? designHeight : designWidth;
+                var dy = turned ? designWidth : designHeight;
                 UIContentScaler.scaleFactor = Math.Min(Screen.width / (float)dx, Screen.height / (float)dy);
             }
             SetSize(Screen.width / UIContentScaler.scaleFactor, Screen.height / UIContentScaler.scaleFactor);
