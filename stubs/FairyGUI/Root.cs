@@ -164,7 +164,7 @@ namespace FairyGUI
         {
             if (designWidth > 0 && designHeight > 0 && Screen.width > 0 && Screen.height > 0)
             {
-                var turned = Screen.width > Screen.height != designWidth > designHeight;
+                var turned = (Screen.width > Screen.height) != (designWidth > designHeight);
                 var dx = turned ? designHeight : designWidth;
                 var dy = turned ? designWidth : designHeight;
                 UIContentScaler.scaleFactor = Math.Min(Screen.width / (float)dx, Screen.height / (float)dy);
