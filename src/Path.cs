@@ -84,25 +84,25 @@ namespace Module
                 handler.StartTable();
                 handler.Key("version");
                 handler.Int((int)_version);
-                if (_bundlelist != null && _bundlelist.Length > 0)
+                if (_bundlelist != null)
                 {
                     handler.Key("bundle");
                     handler.String(_bundlelist.ToBase64());
                 }
 
-                if (_filelist != null && _filelist.Length > 0)
+                if (_filelist != null)
                 {
                     handler.Key("file");
                     handler.String(_filelist.ToBase64());
                 }
 
-                if (_uilist != null && _uilist.Length > 0)
+                if (_uilist != null)
                 {
                     handler.Key("ui");
                     handler.String(_uilist.ToBase64());
                 }
 
-                if (_runtime != null && _runtime.Length > 0)
+                if (_runtime != null)
                 {
                     handler.Key("runtime");
                     handler.String(_runtime.ToBase64());
@@ -145,6 +145,7 @@ namespace Module
                         if (WWW.Error != null)
                         {
                             Log.Error("资源列表文件下载失败");
+                            updates.Clear();
                             yield break;
                         }
 
@@ -190,6 +191,7 @@ namespace Module
                         if (WWW.Error != null)
                         {
                             Log.Error("文件列表文件下载失败");
+                            updates.Clear();
                             yield break;
                         }
 
@@ -235,6 +237,7 @@ namespace Module
                         if (WWW.Error != null)
                         {
                             Log.Error("UI列表文件下载失败");
+                            updates.Clear();
                             yield break;
                         }
 

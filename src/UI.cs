@@ -144,6 +144,8 @@ namespace Module {
 			{
 				base.Dispose ();
 				
+				Stage.inst.onTouchMove.Remove(OnTouchMove);
+				Stage.inst.onTouchEnd.Remove(OnTouchUp);
 				_joystick.Dispose();
 			}
 
@@ -676,6 +678,11 @@ namespace Module {
 						ui.SetXY(offsetx, offsety);
 						ui.SetSize(width, height);
 					}
+				}
+				
+				for (int i = 0; i < masks.Count; ++i) {
+					masks[i].SetXY(offsetx, offsety);
+					masks[i].SetSize(width, height);
 				}
 				
 				if(OnSizeChanged != null)

@@ -118,6 +118,7 @@ namespace Tests
             control.AddState("unknown");
             Assert.True(control.Play("move"));
             Assert.True(animation.IsPlaying("run"));
+            Assert.True(control.LockFace(80 / Mathf.Rad2Deg));
             control.RemoveState("unknown");
             Assert.False(control.Play("none"));
 

@@ -19,7 +19,7 @@ namespace Tests
         public readonly Dictionary<string, string> bundles = new Dictionary<string, string>();
         public readonly Dictionary<string, string> files = new Dictionary<string, string> { { "config.json", "{}" } };
         public readonly Dictionary<string, string> packages = new Dictionary<string, string>();
-        public string runtime = "runtime 1";
+        public string runtime = "runtime 1"; // null: none
 
         public static readonly string Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "module-tests-" + Guid.NewGuid().ToString("N")) + "/";
 
@@ -124,11 +124,15 @@ namespace Tests
                 writer.Write(Put(folder + "files/", null, Zip("Assets/UI/" + package.Key + "_atlas0.png", package.Value.Length.ToString())));
             }
 
-            var bytes = Encoding.UTF8.GetBytes(runtime);
-            var run = MD5.HashData(bytes);
-            var name = 0u;
-            foreach (var one in run) name = name << 8 ^ one;
-            Put(folder + "files/", name, bytes);
+            var run = new byte[0];
+            if (runtime != null)
+            {
+                var bytes = Encoding.UTF8.GetBytes(runtime);
+                run = MD5.HashData(bytes);
+                var name = 0u;
+                foreach (var one in run) name = name << 8 ^ one;
+                Put(folder + "files/", name, bytes);
+            }
 
             return new[]
             {

@@ -17,10 +17,11 @@ namespace Tests
 
         private static readonly string Source = Game.Root + "update/";
 
-        // Version 1, and version 2 at Source with one changed bundle, file, UI package and runtime.
-        private static Game Versions()
+        // Version 1, and version 2 at Source with one changed bundle, file, UI package and runtime (or none in both).
+        private static Game Versions(string runtime = "runtime 2")
         {
             var game = new Game();
+            if (runtime == null) game.runtime = null;
             game.bundles["a.png"] = "a";
             game.bundles["b.png"] = "b";
             game.files["x.txt"] = "x";
@@ -32,7 +33,7 @@ namespace Tests
             game.bundles["a.png"] = "a2";
             game.files["x.txt"] = "x2";
             game.packages["Update"] = Update.Replace("files", "patches");
-            game.runtime = "runtime 2";
+            game.runtime = runtime;
             game.External(Source);
             Game.Put(Module.Path.Persistent + SettingFile.Name, System.Text.Encoding.UTF8.GetBytes("{\"version\": \"file://" + Source + "\"}"));
             return game;
@@ -72,8 +73,8 @@ namespace Tests
             }));
 
             Versions();
-            Directory.Delete(Source + "bundles", true);
-            Assert.Equal(new[] { "资源列表文件下载失败" }, Game.Errors(delegate
+            Directory.Delete(Source + "files", true);
+            Assert.Equal(new[] { "文件列表文件下载失败" }, Game.Errors(delegate
             {
                 Async.Create(Module.Path.CheckVersion(updates));
                 Game.Frames();
@@ -94,20 +95,20 @@ namespace Tests
         [Fact]
         public void UpdateAsksDownloadsAndSavesTheVersion()
         {
-            Versions();
+            Versions(null);
             new GameObject("Launcher").AddComponent<Launcher>();
             Game.Frames();
             var update = UI.GetUI("更新", "更新");
             Assert.True(update.visible);
-            Assert.Equal("5 files", update.GetChild("ask").asLabel.title);
+            Assert.Equal("4 files", update.GetChild("ask").asLabel.title);
             Assert.False(System.IO.File.Exists(Module.Path.Persistent + Module.Path.ExternalVersion));
 
             Stage.inst.Touch(0, 150, 125, TouchPhase.Began);
             Stage.inst.Touch(0, 150, 125, TouchPhase.Ended);
             Game.Frames();
             var rate = update.GetChild("rate").asProgress;
-            Assert.Equal(5, rate.value);
-            Assert.Equal(5, rate.max);
+            Assert.Equal(4, rate.value);
+            Assert.Equal(4, rate.max);
             Assert.False(update.visible);
             Assert.Empty(Files(Source).Except(Files(Module.Path.Streaming)).Except(Files(Module.Path.Persistent)));
 
