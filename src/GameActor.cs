@@ -30,10 +30,10 @@ namespace Module
         {
             // One delegate is made per actor and reused on every load, so no new callback is
             // allocated each time.
-            _onload = new Work(modelload);
+            _onload = modelload;
         }
 
-        protected override Model OnLoad(Vector3 position, Quaternion roration, ref float runspeed, ref float walkspeed, ref float radius,ref float volume)
+        protected override Model OnLoad(Vector3 position, Quaternion rotation, ref float runspeed, ref float walkspeed, ref float radius,ref float volume)
         {
             // The ref values hand the movement figures from the looked-up definition back to the
             // caller.
@@ -46,12 +46,12 @@ namespace Module
             // straight away; otherwise the same step runs through _onload.
             if (define.block)
             {
-                model = Model.Create(define.model, position, roration);
+                model = Model.Create(define.model, position, rotation);
                 modelload();
             }
             else
             {
-                model = Model.Create(define.model, position, roration, _onload);
+                model = Model.Create(define.model, position, rotation, _onload);
             }
             
             // Runs on both paths right after creation, even if a non-blocking model has not
