@@ -126,18 +126,18 @@ namespace Module
 
                 using (var enumerator = priorities.GetEnumerator())
                 {             
-                    var temp = int.MaxValue;
+                    var lowest = int.MaxValue;
                     var count = 0;
                     while (enumerator.MoveNext())
                     {
                         var data = enumerator.Current;
-                        var priors = data.Value;
-                        if (priors > temp)
+                        var priority = data.Value;
+                        if (priority > lowest)
                             continue;
 
-                        if (priors < temp)
+                        if (priority < lowest)
                         {
-                            temp = priors;
+                            lowest = priority;
                             count = 1;
                         }
                         else if (UnityEngine.Random.Range(0, ++count) != 0)
@@ -218,17 +218,17 @@ namespace Module
 
                 using (var enumerator = priorities.GetEnumerator())
                 {
-                    var temp = int.MaxValue;
+                    var lowest = int.MaxValue;
                     while (enumerator.MoveNext())
                     {
                         var data = enumerator.Current;
-                        var priors = data.Value;
-                        if (priors > temp)
+                        var priority = data.Value;
+                        if (priority > lowest)
                             continue;
 
-                        if (priors < temp)
+                        if (priority < lowest)
                         {
-                            temp = priors;
+                            lowest = priority;
                             lockresults.Clear();
                         }
 
@@ -294,7 +294,7 @@ namespace Module
 
                 var state = animation[name];
 
-                animation[name].speed = speed;
+                state.speed = speed;
 
                 switch (state.layer)
                 {
@@ -368,7 +368,7 @@ namespace Module
         private static Dictionary<string, int> prioritiestmp = new Dictionary<string, int>();
         private static readonly List<string> lockresults = new List<string>();
 
-        public override void Attach(UnityEngine.GameObject go)
+        public override void Attach(GameObject go)
         {
             var animator = go.GetComponent<Animator>();
             if (animator != null) DestroyImmediate(animator);
@@ -438,7 +438,7 @@ namespace Module
             target.clip = source.clip;
         }
 
-        public override Control CreateControl(UnityEngine.GameObject go)
+        public override Control CreateControl(GameObject go)
         {
             var animation = go.GetComponent<Animation>();
             var control = Pool.Resetable<AnimationControl>.Acquire();

@@ -5,7 +5,7 @@ namespace Module
     public class MovementAnimator : Movement
     {
 
-        public override void Attach(UnityEngine.GameObject go)
+        public override void Attach(GameObject go)
         {
             // 都存在只删除MovementAnimation
             var animation = go.GetComponent<Animation>();
