@@ -35,8 +35,8 @@ namespace Module
         public const string BuiltinVersion = "builtin.vrf";
         public const string ExternalVersion = "external.vrf";
 
-        public static readonly string Streaming = UnityEngine.Application.dataPath + "!assets/";
-        public static readonly string Persistent = UnityEngine.Application.persistentDataPath + "/";
+        public static readonly string Streaming = Application.dataPath + "!assets/";
+        public static readonly string Persistent = Application.persistentDataPath + "/";
 
         private static uint _version = 0;
         private static bool _needupdate = false;
@@ -50,7 +50,7 @@ namespace Module
 
         public static void LoadVersion()
         {
-            var builtin = UnityEngine.AssetBundle.LoadFromFile(Streaming + BuiltinVersion);
+            var builtin = AssetBundle.LoadFromFile(Streaming + BuiltinVersion);
             var version = builtin.LoadAsset<Version>("Assets/" + VersionAsset);
             _version = version.version;
             _bundlelist = version.bundlelist;
@@ -114,7 +114,7 @@ namespace Module
                 writer.Write(content);
         }
 
-        public static System.Collections.Generic.IEnumerable<Async> CheckVersion(System.Collections.Generic.List<Patch> updates)
+        public static IEnumerable<Async> CheckVersion(List<Patch> updates)
         {
             var version = GetVersionUrl();
             if (!string.IsNullOrEmpty(version))
@@ -159,13 +159,13 @@ namespace Module
 
                         Resource.Load(_bundlelist, delegate (uint key, byte[] hash, uint[] dependencies)
                         {
-                            byte[] temp;
-                            if (files.TryGetValue(key, out temp))
+                            byte[] downloaded;
+                            if (files.TryGetValue(key, out downloaded))
                             {
                                 var length = hash.Length;
-                                if (temp.Length != length) return;
+                                if (downloaded.Length != length) return;
                                 for (var i = 0; i < length; ++i)
-                                    if (hash[i] != temp[i]) return;
+                                    if (hash[i] != downloaded[i]) return;
                                 files.Remove(key);
                             }
                         });
@@ -173,7 +173,7 @@ namespace Module
                         foreach (var file in files)
                         {
                             path = "bundles/" + GetHashPath(file.Key, file.Value);
-                            updates.Add(new Path.Patch
+                            updates.Add(new Patch
                             {
                                 path = path,
                                 url = version + path
@@ -205,13 +205,13 @@ namespace Module
 
                         File.Load(_filelist, delegate (uint key, byte[] hash)
                         {
-                            byte[] temp;
-                            if (files.TryGetValue(key, out temp))
+                            byte[] downloaded;
+                            if (files.TryGetValue(key, out downloaded))
                             {
                                 var length = hash.Length;
-                                if (temp.Length != length) return;
+                                if (downloaded.Length != length) return;
                                 for (var i = 0; i < length; ++i)
-                                    if (hash[i] != temp[i]) return;
+                                    if (hash[i] != downloaded[i]) return;
                                 files.Remove(key);
                             }
                         });
@@ -219,7 +219,7 @@ namespace Module
                         foreach (var file in files)
                         {
                             path = "files/" + GetHashPath(file.Key, file.Value);
-                            updates.Add(new Path.Patch
+                            updates.Add(new Patch
                             {
                                 path = path,
                                 url = version + path
@@ -246,23 +246,19 @@ namespace Module
                         var files = new HashSet<string>();
                         UI.Load(download, delegate (uint key, byte[] desc, byte[] res)
                         {
-                            var dest = GetHashPath(desc);
-                            var resp = GetHashPath(res);
-                            files.Add(dest);
-                            files.Add(resp);
+                            files.Add(GetHashPath(desc));
+                            files.Add(GetHashPath(res));
                         });
 
                         UI.Load(_uilist, delegate (uint key, byte[] desc, byte[] res)
                         {
-                            var dest = GetHashPath(desc);
-                            var resp = GetHashPath(res);
-                            files.Remove(dest);
-                            files.Remove(resp);
+                            files.Remove(GetHashPath(desc));
+                            files.Remove(GetHashPath(res));
                         });
 
                         foreach (var file in files)
                         {
-                            updates.Add(new Path.Patch
+                            updates.Add(new Patch
                             {
                                 path = "files/" + file,
                                 url = version + "files/" + file,
@@ -281,7 +277,7 @@ namespace Module
 
                         var path = "files/" + GetHashPath(name, download);
 
-                        updates.Add(new Path.Patch
+                        updates.Add(new Patch
                         {
                             path = path,
                             url = version + path,
@@ -319,7 +315,7 @@ namespace Module
                 }
 
                 rate.value++;
-                var path = Path.Persistent + patch.path;
+                var path = Persistent + patch.path;
                 if (!Directory.Exists(System.IO.Path.GetDirectoryName(path)))
                     Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
 
@@ -404,11 +400,11 @@ namespace Module
             return root != null && version.Read(root) ? version : null;
         }
 
-        private static UnityEngine.AssetBundle LoadAssetBundle(byte[] bytes)
+        private static AssetBundle LoadAssetBundle(byte[] bytes)
         {
             var path = "files/" + GetHashPath(bytes);
             var dynamic = Persistent + path;
-            return System.IO.File.Exists(dynamic) ? UnityEngine.AssetBundle.LoadFromFile(dynamic) : UnityEngine.AssetBundle.LoadFromFile(Streaming + path);
+            return System.IO.File.Exists(dynamic) ? AssetBundle.LoadFromFile(dynamic) : AssetBundle.LoadFromFile(Streaming + path);
         }
 
         // ask update
