@@ -41,7 +41,7 @@ namespace Module {
 			var bundle = System.IO.File.Exists(persistent)
 				? AssetBundle.LoadFromFile(persistent)
 				: AssetBundle.LoadFromFile(Streaming + path);
-			var bytes = bundle.LoadAsset<TextAsset>("Assets/list.bytes").bytes;
+			var bytes = bundle.LoadAsset<TextAsset>("Assets/" + Path.ListAsset).bytes;
 			bundle.Unload(true);
 
 			var stream = new MemoryStream(bytes);
@@ -64,7 +64,7 @@ namespace Module {
 			}
 		}
 
-		private static UnityEngine.AssetBundle LoadAssetBundle(byte[] bytes) {
+		private static AssetBundle LoadAssetBundle(byte[] bytes) {
 			var path = Path.GetHashPath(bytes);
 			var persistent = Persistent + path;
 			return System.IO.File.Exists(persistent)
@@ -236,8 +236,8 @@ namespace Module {
 				float axisY = py - (_circle.y + _circle.height / 2);
 				float arc = Mathf.Atan2(axisY, axisX); //当前触摸点的弧度
 				
-				float cosA = (float) _circle.width / 2 * Mathf.Cos(arc); // 触摸矩形区域内的X值范围
-				float sinA = (float) _circle.height / 2 * Mathf.Sin(arc); // 触摸矩形区域内的Y值范围
+				float cosA = _circle.width / 2 * Mathf.Cos(arc); // 触摸矩形区域内的X值范围
+				float sinA = _circle.height / 2 * Mathf.Sin(arc); // 触摸矩形区域内的Y值范围
 
 				if (Math.Abs(axisX) > Math.Abs(cosA)) {
 					axisX = cosA;
@@ -808,41 +808,35 @@ namespace Module {
 		public static void Show(this GGraph holder, Entity entity, bool clip) {
 			if (holder == null || holder.parent == null)
 				return;
-			var obj = GetGraphEntity(holder);
-			obj.Load(entity, clip);
+			GetGraphEntity(holder).Load(entity, clip);
 		}
 		
 		public static void LocalToGlobal(this GObject local, ref float x, ref float y) {
-			var pt = new Vector2(x, y);
-			pt = local.LocalToGlobal(pt);
+			var pt = local.LocalToGlobal(new Vector2(x, y));
 			x = pt.x;
 			y = pt.y;
 		}
 		
 		public static void GlobalToLocal(this GObject local, ref float x, ref float y) {
-			var pt = new Vector2(x, y);
-			pt = local.GlobalToLocal(pt);
+			var pt = local.GlobalToLocal(new Vector2(x, y));
 			x = pt.x;
 			y = pt.y;
 		}
 		
 		public static void LocalToRoot(this GObject local, ref float x, ref float y) {
-			var pt = new Vector2(x, y);
-			pt = local.LocalToRoot(pt, GRoot.inst);
+			var pt = local.LocalToRoot(new Vector2(x, y), GRoot.inst);
 			x = pt.x;
 			y = pt.y;
 		}
 		
 		public static void RootToLocal(this GObject local, ref float x, ref float y) {
-			var pt = new Vector2(x, y);
-			pt = local.RootToLocal(pt, GRoot.inst);
+			var pt = local.RootToLocal(new Vector2(x, y), GRoot.inst);
 			x = pt.x;
 			y = pt.y;
 		}
 		
 		public static void TransformPoint(this GObject local, GObject target, ref float x, ref float y) {
-			var pt = new Vector2(x, y);
-			pt = local.TransformPoint(pt, target);
+			var pt = local.TransformPoint(new Vector2(x, y), target);
 			x = pt.x;
 			y = pt.y;
 		}
